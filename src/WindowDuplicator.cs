@@ -584,7 +584,7 @@ namespace TorlaTro
                                 lock (cBuffer)//lock object in case audio buffer is getting disposed
                                 {
                                     cBuffer.Read(micData, 0, bufLen - prevMicBufPos, prevMicBufPos, LockFlags.FromWriteCursor);
-                                    cBuffer.Read(micData, bufLen - prevMicBufPos, captMicBufPos, 0, LockFlags.FromWriteCursor);
+                                    cBuffer.Read(micData, (bufLen - prevMicBufPos) / 2, captMicBufPos, 0, LockFlags.FromWriteCursor);
 
                                 }                               
                                 // E.g. bufLen 176400, previous 170000, current 4000 gives 6400 +
