@@ -68,43 +68,19 @@ namespace TorlaTro
                 sinkWriter = MediaFactory.CreateSinkWriterFromURL(path, IntPtr.Zero, attributes);
             }
 
-            using (var outType = new MediaType())
-            using (var inType = new MediaType())
+            using (var outType = NewVideoType(VideoFormatGuids.H264, width, height, rateNumerator))
+            using (var inType = NewVideoType(VideoFormatGuids.Rgb32, width, height, rateNumerator))
             {
-                outType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-                outType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
                 outType.Set(MediaTypeAttributeKeys.AvgBitrate, (int)(width * height * maxFrameRate * quality));
-                outType.Set(MediaTypeAttributeKeys.InterlaceMode, (int)VideoInterlaceMode.Progressive);
-                outType.Set(MediaTypeAttributeKeys.FrameSize, Pack(width, height));
-                outType.Set(MediaTypeAttributeKeys.FrameRate, Pack(rateNumerator, 1000));
-                outType.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
                 sinkWriter.AddStream(outType, out videoStreamIndex);
-
-                inType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-                inType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
-                inType.Set(MediaTypeAttributeKeys.InterlaceMode, (int)VideoInterlaceMode.Progressive);
-                inType.Set(MediaTypeAttributeKeys.FrameSize, Pack(width, height));
-                inType.Set(MediaTypeAttributeKeys.FrameRate, Pack(rateNumerator, 1000));
-                inType.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
                 sinkWriter.SetInputMediaType(videoStreamIndex, inType, null);
             }
 
-            using (var outType = new MediaType())
-            using (var inType = new MediaType())
+            using (var outType = NewAudioType(AudioFormatGuids.Aac))
+            using (var inType = NewAudioType(AudioFormatGuids.Pcm))
             {
-                outType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
-                outType.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Aac);
-                outType.Set(MediaTypeAttributeKeys.AudioNumChannels, audioChannels);
-                outType.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, audioSampleRate);
-                outType.Set(MediaTypeAttributeKeys.AudioBitsPerSample, audioBitsPerSample);
                 outType.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, aacBytesPerSecond);
                 sinkWriter.AddStream(outType, out audioStreamIndex);
-
-                inType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
-                inType.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
-                inType.Set(MediaTypeAttributeKeys.AudioNumChannels, audioChannels);
-                inType.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, audioSampleRate);
-                inType.Set(MediaTypeAttributeKeys.AudioBitsPerSample, audioBitsPerSample);
                 inType.Set(MediaTypeAttributeKeys.AudioBlockAlignment, audioBlockAlign);
                 inType.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, audioSampleRate * audioBlockAlign);
                 sinkWriter.SetInputMediaType(audioStreamIndex, inType, null);
@@ -113,6 +89,33 @@ namespace TorlaTro
             sinkWriter.BeginWriting();
             startTicks = Stopwatch.GetTimestamp();
             HasStarted = true;
+        }
+
+        /// <summary>
+        /// The encoded stream and what the writer is given share size, rate and scan; they differ
+        /// in subtype.
+        /// </summary>
+        private static MediaType NewVideoType(Guid subtype, int width, int height, long rateNumerator)
+        {
+            var type = new MediaType();
+            type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+            type.Set(MediaTypeAttributeKeys.Subtype, subtype);
+            type.Set(MediaTypeAttributeKeys.InterlaceMode, (int)VideoInterlaceMode.Progressive);
+            type.Set(MediaTypeAttributeKeys.FrameSize, Pack(width, height));
+            type.Set(MediaTypeAttributeKeys.FrameRate, Pack(rateNumerator, 1000));
+            type.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
+            return type;
+        }
+
+        private static MediaType NewAudioType(Guid subtype)
+        {
+            var type = new MediaType();
+            type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+            type.Set(MediaTypeAttributeKeys.Subtype, subtype);
+            type.Set(MediaTypeAttributeKeys.AudioNumChannels, audioChannels);
+            type.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, audioSampleRate);
+            type.Set(MediaTypeAttributeKeys.AudioBitsPerSample, audioBitsPerSample);
+            return type;
         }
 
         /// <summary>

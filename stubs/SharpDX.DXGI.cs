@@ -367,9 +367,7 @@ namespace SharpDX.DXGI
 
         public T GetBackBuffer<T>(int index) where T : ComObject
         {
-            var view = (T)Activator.CreateInstance(typeof(T), true);
-            view.Native = backBuffer;
-            return view;
+            return ViewOf<T>(backBuffer);
         }
 
         public void Present(int syncInterval, PresentFlags flags)

@@ -43,8 +43,13 @@ namespace SharpDX
 
         public T QueryInterface<T>() where T : ComObject
         {
+            return ViewOf<T>(Native);
+        }
+
+        internal static T ViewOf<T>(object native) where T : ComObject
+        {
             var view = (T)Activator.CreateInstance(typeof(T), true);
-            view.Native = Native;
+            view.Native = native;
             return view;
         }
 

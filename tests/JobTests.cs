@@ -55,13 +55,13 @@ namespace TorlaTro.Tests
         }
 
         /// <summary>
-        /// Stop, and wait for the file to be finished; returns the one new recording in into.
+        /// Stop, and wait for the file to be finished; returns the one recording in the folder.
         /// </summary>
-        private string Stop(string into = null)
+        private string Stop()
         {
             form.stopButton.PerformClick();
             form.duplicator.task.Wait();
-            return Directory.GetFiles(into ?? folder, "ScreenCapture_*.mp4").Single();
+            return Directory.GetFiles(folder, "ScreenCapture_*.mp4").Single();
         }
 
         private string Record(double seconds)
