@@ -10,13 +10,13 @@ namespace TorlaTro
 {
     /// <summary>
     /// Writes the frames and mixed audio of WindowDuplicator into an .mp4 through a Media
-    /// Foundation sink writer: H.264 from RGB32 textures and AAC from 44.1 kHz 16-bit stereo PCM.
-    /// Video comes from the capture thread and audio from the loopback callback, so every write
-    /// and the final Stop are serialized on one lock.
+    /// Foundation sink writer: H.264 from RGB32 textures and AAC from 16-bit stereo PCM at the
+    /// AudioQuality rate. Video comes from the capture thread and audio from the loopback callback,
+    /// so every write and the final Stop are serialized on one lock.
     /// </summary>
     internal class MFVideoEncoderST : IDisposable
     {
-        private const int audioSampleRate = 44100, audioChannels = 2, audioBitsPerSample = 16;
+        private const int audioChannels = 2, audioBitsPerSample = 16;
         private const int audioBlockAlign = audioChannels * audioBitsPerSample / 8;
         /// <summary>
         /// 128 kbit/s, one of the four rates the Media Foundation AAC encoder accepts.
@@ -29,6 +29,10 @@ namespace TorlaTro
         private int videoStreamIndex, audioStreamIndex;
         private int vidWidth, vidHeight;
         private long frameDuration;
+        /// <summary>
+        /// The rate WindowDuplicator mixes at: AudioQuality's "rate" part, 44100 when it has none.
+        /// </summary>
+        private int audioSampleRate;
         /// <summary>
         /// Stopwatch ticks at initEncoder; sample times count from here.
         /// </summary>
@@ -54,6 +58,8 @@ namespace TorlaTro
             // Frame rates such as 29.97 are kept as a thousandths fraction.
             long rateNumerator = (long)Math.Round(maxFrameRate * 1000);
             frameDuration = 10000000L * 1000 / rateNumerator;
+            int rate;
+            audioSampleRate = int.TryParse(Properties.Settings.Default.AudioQuality.Split(':')[0], out rate) ? rate : 44100;
 
             MediaManager.Startup();
             // The writer reads frames straight from the capture device's textures.
@@ -107,7 +113,7 @@ namespace TorlaTro
             return type;
         }
 
-        private static MediaType NewAudioType(Guid subtype)
+        private MediaType NewAudioType(Guid subtype)
         {
             var type = new MediaType();
             type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
@@ -155,7 +161,7 @@ namespace TorlaTro
         }
 
         /// <summary>
-        /// Writes the first byteCount bytes of data, 44.1 kHz 16-bit stereo PCM.
+        /// Writes the first byteCount bytes of data, 16-bit stereo PCM at audioSampleRate.
         /// </summary>
         public void WriteAudioSample(short[] data, int byteCount, long stopwatchTicks)
         {

@@ -525,9 +525,9 @@ namespace TorlaTro
 
 
         /// <summary>
-        /// Runs per loopback packet: resamples system sound to 44.1 kHz 16-bit, reads new
-        /// microphone bytes, adds both into mixedData scaled by their weights, and writes the
-        /// aligned part to the encoder.
+        /// Runs per loopback packet: resamples system sound to the microphone's rate at 16 bits,
+        /// reads new microphone bytes, adds both into mixedData scaled by their weights, and writes
+        /// the aligned part to the encoder.
         /// </summary>
         private void sBufferCallback(object sender, WaveInEventArgs e)
         {  
@@ -547,14 +547,16 @@ namespace TorlaTro
                         memStream = new MemoryStream(e.Buffer, 0, e.BytesRecorded);
                         inputStream = new RawSourceWaveStream(memStream, sCapture.WaveFormat);
                         sampleStream = new WaveToSampleProvider(inputStream);
-                        // Target rate is fixed at 44100 regardless of the AudioQuality setting, so
-                        // system sound matches the microphone only at that rate.
-                        resamplingProvider = new WdlResamplingSampleProvider(sampleStream, 44100);
+                        // To the microphone's AudioQuality rate, which the encoder also takes.
+                        resamplingProvider = new WdlResamplingSampleProvider(sampleStream, sampleRate);
                         ieeeToPCM = new SampleToWaveProvider16(resamplingProvider);
                         // Scales the byte count by the byte-rate ratio, e.g. 3528 bytes of 48 kHz
                         // float stereo (384000 B/s) becomes 1620 bytes of 44.1 kHz 16-bit (176400
                         // B/s).
                         soundBytesCount = (int)((float)e.BytesRecorded * ((float)ieeeToPCM.WaveFormat.AverageBytesPerSecond / (float)sCapture.WaveFormat.AverageBytesPerSecond));
+                        // Whole frames only, so the byte pairs below stay inside the array and
+                        // the channels stay in step.
+                        soundBytesCount -= soundBytesCount % ieeeToPCM.WaveFormat.BlockAlign;
                         soundResampledData = new byte[soundBytesCount];
                         ieeeToPCM.Read(soundResampledData, 0, soundBytesCount);
                     }

@@ -121,11 +121,11 @@ namespace TorlaTro.Tests
         }
 
         /// <summary>
-        /// Mono 44.1 kHz samples of the file's audio track.
+        /// Mono 44.1 kHz samples of the file's audio track, or of one channel of it, FL or FR.
         /// </summary>
-        private static short[] Audio(string file)
+        private static short[] Audio(string file, string channel = null)
         {
-            byte[] raw = Run("ffmpeg", "-i \"" + file + "\" -vn -ac 1 -ar 44100 -f s16le -");
+            byte[] raw = Run("ffmpeg", "-i \"" + file + "\" -vn " + (channel == null ? "-ac 1" : "-af pan=mono|c0=" + channel) + " -ar 44100 -f s16le -");
             var samples = new short[raw.Length / 2];
             Buffer.BlockCopy(raw, 0, samples, 0, samples.Length * 2);
             return samples;
@@ -152,7 +152,7 @@ namespace TorlaTro.Tests
             return Math.Sqrt(a * a + b * b);
         }
 
-        private string WriteTone(int frequency, WaveFormat format)
+        private string WriteTone(int frequency, WaveFormat format, bool leftOnly = false)
         {
             string path = Path.Combine(folder, frequency + ".wav");
             using (var writer = new WaveFileWriter(path, format))
@@ -162,7 +162,7 @@ namespace TorlaTro.Tests
                     float sample = 0.5f * (float)Math.Sin(2 * Math.PI * frequency * i / format.SampleRate);
                     for (int channel = 0; channel < format.Channels; channel++)
                     {
-                        writer.WriteSample(sample);
+                        writer.WriteSample(channel == 0 || !leftOnly ? sample : 0);
                     }
                 }
             }
@@ -224,6 +224,27 @@ namespace TorlaTro.Tests
             double rest, mic = Tone(audio, micTone, 44100, 110250, out rest), sound = Tone(audio, loopbackTone, 44100, 110250, out rest);
             Assert.InRange(mic, 0.8 * 16384 * 0.85, 0.8 * 16384 * 1.15);
             Assert.InRange(mic / sound, 3.4, 4.6);
+        }
+
+        [Fact]
+        public void AudioQualityRateIsTheRateOfBothSourcesWithTheirChannelsKept()
+        {
+            Settings.Default.AudioQuality = "22050:16";
+            Environment.SetEnvironmentVariable("STUB_MIC_WAV", WriteTone(micTone, new WaveFormat(22050, 16, 2)));
+            // A 10 ms packet at 48 kHz comes to 220.5 frames at 22050 Hz; system sound is left only.
+            Environment.SetEnvironmentVariable("STUB_LOOPBACK_WAV", WriteTone(loopbackTone, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), true));
+
+            string file = Record(3);
+
+            Assert.Contains("sample_rate=22050", Probe(file, "stream=sample_rate -select_streams a"));
+            short[] left = Audio(file, "FL"), right = Audio(file, "FR");
+            for (int from = 44100; from + 2205 <= left.Length; from += 2205)
+            {
+                double rest;
+                Assert.InRange(Tone(left, loopbackTone, from, from + 2205, out rest), 16384 * 0.5 * 0.85, 16384 * 0.5 * 1.15);
+                Assert.InRange(Tone(right, loopbackTone, from, from + 2205, out rest), 0, 300);
+                Assert.InRange(Tone(right, micTone, from, from + 2205, out rest), 16384 * 0.5 * 0.85, 16384 * 0.5 * 1.15);
+            }
         }
 
         [Fact]
