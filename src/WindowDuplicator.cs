@@ -196,11 +196,10 @@ namespace TorlaTro
             try
             {
                 output = new SharpDX.DXGI.Output1(adapter.GetOutput(((int)numOutput)).NativePointer);
-                // Right and Bottom are used as width and height, which equals the size only when
-                // the output's desktop origin is 0,0; a monitor placed right of the primary gets
-                // an enlarged frame.
-                vidWidth = output.Description.DesktopBounds.Right;
-                vidHeight = output.Description.DesktopBounds.Bottom;
+                // The output's own size, as its desktop origin need not be 0,0 (a monitor placed
+                // right of the primary).
+                vidWidth = output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left;
+                vidHeight = output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top;
             }
             catch (Exception ex)
             {                
@@ -257,8 +256,8 @@ namespace TorlaTro
                 CpuAccessFlags = CpuAccessFlags.None,
                 BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget,
                 Format = SharpDX.DXGI.Format.B8G8R8A8_UNorm,
-                Width = output.Description.DesktopBounds.Right,
-                Height = output.Description.DesktopBounds.Bottom,
+                Width = output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left,
+                Height = output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top,
                 OptionFlags = ResourceOptionFlags.None,
                 MipLevels = 1,
                 ArraySize = 1,
@@ -365,6 +364,10 @@ namespace TorlaTro
 
             Guid audioDevGuid = Guid.Empty;
             bool captDevFound = false;
+            // The previous recording's devices are released before they are replaced.
+            if (sCapture != null) { sCapture.Dispose(); }
+            if (cBuffer != null) { cBuffer.Dispose(); }
+            if (dxSoundCapture != null) { dxSoundCapture.Dispose(); }
             dxSoundCapture = null;
             cBuffer = null;
 
@@ -711,7 +714,7 @@ namespace TorlaTro
 
             dc = new SharpDX.Direct2D1.DeviceContext(_2D1Device, DeviceContextOptions.EnableMultithreadedOptimizations);
             
-            newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right, output.Description.DesktopBounds.Bottom);
+            newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left, output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top);
             // Fits the screen's aspect into the video height and centres it horizontally, e.g. a
             // 1920x1080 screen into 1920x1080 gives offsets 0,0.
             RenderSize = new Size2(vidHeight * (newSize.Width) / (newSize.Height), vidHeight);
@@ -798,6 +801,7 @@ namespace TorlaTro
                         }
 
                         duplicatedOutput.ReleaseFrame();
+                        screenResource.Dispose();
                     }
 
                     if (enCodeTx)
@@ -897,8 +901,12 @@ namespace TorlaTro
         {
             try
             {
+                // The lost duplication is released once its replacement is made, so a failed
+                // attempt leaves it to report the loss again and be retried on the next pass.
+                var lostOutput = duplicatedOutput;
                 duplicatedOutput = output.DuplicateOutput(d3dDevice);
-                newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right, output.Description.DesktopBounds.Bottom);
+                lostOutput.Dispose();
+                newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left, output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top);
                 RenderSize = new Size2(vidHeight * (newSize.Width) / (newSize.Height), vidHeight);
                 renderX = (vidWidth - RenderSize.Width) / 2;
                 renderY = (vidHeight - RenderSize.Height) / 2;
@@ -909,9 +917,9 @@ namespace TorlaTro
                 }
                 tx = CreateTexture2D();
                 
-                // prevFrame is recreated only when both width and height differ from the video
+                // prevFrame is recreated when the width or the height differs from the video
                 // size.
-                if (vidHeight != newSize.Height && vidWidth != newSize.Width) {                    
+                if (vidHeight != newSize.Height || vidWidth != newSize.Width) {                    
                     if (!prevFrame.IsDisposed)
                     {
                         prevFrame.Dispose();
@@ -1125,7 +1133,8 @@ namespace TorlaTro
 
             if (Properties.Settings.Default.EnableLog)
             {
-                StreamWriter outputFile = new StreamWriter(Path.GetDirectoryName(Application.ExecutablePath) + "\\Log_" + DateTime.Now.ToString("mmddyyyhhMMss") + ".txt");
+                StreamWriter outputFile = new StreamWriter(Path.GetDirectoryName(Application.ExecutablePath) + "\\Log_" + DateTime.Now.ToString("MMddyyyhhmmss") + ".txt");
+                outputFile.Close();
             }            
 
             _backBufferDc.BeginDraw();
@@ -1139,15 +1148,15 @@ namespace TorlaTro
         {           
             int count = 1;
             prevMicBufPos = 0;
-            // Up to three attempts to build the devices; recording still proceeds after a message
+            // Up to three attempts to build the devices; recording does not start after a message
             // if all fail.
             while (!initDeviceFlag && count <= 3)
             {
-                initDevices();
+                try { initDevices(); } catch (Exception) { }
                 if (initDeviceFlag) { count = 4; }
                 count++;
             }
-            if (!initDeviceFlag) { MessageBox.Show("Initializing device failed. Please restart the application"); }
+            if (!initDeviceFlag) { MessageBox.Show("Initializing device failed. Please restart the application"); return; }
             
             videoEncoder = new MFVideoEncoderST();                       
             string destFolder = "";
@@ -1200,7 +1209,7 @@ namespace TorlaTro
             // Audio is set up after the video thread starts, so the first video frames may precede
             // the first audio sample.
             SetAudioDevices();
-            if (!initSoundDeviceFlag) { stopRecording(); MessageBox.Show("Initializing sound capture device failed. Please restart the application."); }
+            if (!initSoundDeviceFlag) { stopRecording(); MessageBox.Show("Initializing sound capture device failed. Please restart the application."); return; }
 
             StartAudioCapture();
         }

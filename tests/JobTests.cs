@@ -317,6 +317,9 @@ namespace TorlaTro.Tests
         [Fact]
         public void AudioQualityWithoutAColonStopsTheRecordingWithAMessage()
         {
+            // A recording made before leaves its mixer ready for a loopback started after the
+            // failure.
+            Record(0.5);
             Settings.Default.AudioQuality = "44100";
             string message = null;
             // The message box is modal on this thread; a timer on it reads and closes the box.
@@ -338,6 +341,9 @@ namespace TorlaTro.Tests
 
             Assert.Equal("Initializing sound capture device failed. Please restart the application.", message);
             Assert.False(form.duplicator.videoEncoder.HasStarted);
+            // The stopped recording leaves system sound capture stopped.
+            var loopback = (NAudio.Wave.WasapiLoopbackCapture)typeof(WindowDuplicator).GetField("sCapture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form.duplicator);
+            Assert.Equal(NAudio.CoreAudioApi.CaptureState.Stopped, loopback.CaptureState);
         }
     }
 }
