@@ -198,8 +198,9 @@ namespace TorlaTro
                 output = new SharpDX.DXGI.Output1(adapter.GetOutput(((int)numOutput)).NativePointer);
                 // The output's own size, as its desktop origin need not be 0,0 (a monitor placed
                 // right of the primary).
-                vidWidth = output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left;
-                vidHeight = output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top;
+                Size2 outputSize = CreateScreenSize();
+                vidWidth = outputSize.Width;
+                vidHeight = outputSize.Height;
             }
             catch (Exception ex)
             {                
@@ -251,13 +252,14 @@ namespace TorlaTro
         /// </summary>
         private Texture2D CreateTexture2D()
         {
+            Size2 outputSize = CreateScreenSize();
             var texDesc = new Texture2DDescription()
             {
                 CpuAccessFlags = CpuAccessFlags.None,
                 BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget,
                 Format = SharpDX.DXGI.Format.B8G8R8A8_UNorm,
-                Width = output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left,
-                Height = output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top,
+                Width = outputSize.Width,
+                Height = outputSize.Height,
                 OptionFlags = ResourceOptionFlags.None,
                 MipLevels = 1,
                 ArraySize = 1,
@@ -342,8 +344,9 @@ namespace TorlaTro
         }
 
         /// <summary>
-        /// Used lazily through _screenSize; returns zero size when no output exists, which would
-        /// make later width/height divisions fail.
+        /// The output's own size. _screenSize keeps its first value; textures and the video layout
+        /// call it afresh. Returns zero size when no output exists, which would make later
+        /// width/height divisions fail.
         /// </summary>
         private Size2 CreateScreenSize()
         {
@@ -714,7 +717,7 @@ namespace TorlaTro
 
             dc = new SharpDX.Direct2D1.DeviceContext(_2D1Device, DeviceContextOptions.EnableMultithreadedOptimizations);
             
-            newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left, output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top);
+            newSize = CreateScreenSize();
             // Fits the screen's aspect into the video height and centres it horizontally, e.g. a
             // 1920x1080 screen into 1920x1080 gives offsets 0,0.
             RenderSize = new Size2(vidHeight * (newSize.Width) / (newSize.Height), vidHeight);
@@ -906,7 +909,7 @@ namespace TorlaTro
                 var lostOutput = duplicatedOutput;
                 duplicatedOutput = output.DuplicateOutput(d3dDevice);
                 lostOutput.Dispose();
-                newSize = new SharpDX.Size2(output.Description.DesktopBounds.Right - output.Description.DesktopBounds.Left, output.Description.DesktopBounds.Bottom - output.Description.DesktopBounds.Top);
+                newSize = CreateScreenSize();
                 RenderSize = new Size2(vidHeight * (newSize.Width) / (newSize.Height), vidHeight);
                 renderX = (vidWidth - RenderSize.Width) / 2;
                 renderY = (vidHeight - RenderSize.Height) / 2;
