@@ -94,7 +94,7 @@ namespace TorlaTro
         /// DrawCursor clears it after one use.
         /// </summary>
         private bool grabSS;
-        private long prevPresenTime;
+        private long prevPresentTime;
         private long vCurTime;
         public System.Windows.Forms.FormWindowState winState;
 
@@ -111,7 +111,7 @@ namespace TorlaTro
         private bool pauseFlag;        
         private OutputDuplicateFrameInformation frameInfo;
         private SharpDX.DXGI.Resource screenResource;     
-        private bool enCodeTx;
+        private bool encodeTx;
         private SharpDX.Size2 newSize;
         private int renderX;
         private int renderY;
@@ -713,7 +713,7 @@ namespace TorlaTro
         private void StartVideoCaptureThread()
         {
             pauseTimeDuration = 0;            
-            prevPresenTime = 0;
+            prevPresentTime = 0;
 
             dc = new SharpDX.Direct2D1.DeviceContext(_2D1Device, DeviceContextOptions.EnableMultithreadedOptimizations);
             
@@ -739,7 +739,7 @@ namespace TorlaTro
 
         private void acquireFrame()
         {
-            enCodeTx = false;
+            encodeTx = false;
             try
             {
                 if (!isPausedRecording)
@@ -749,7 +749,7 @@ namespace TorlaTro
                     if (pauseFlag)
                     {
                         vCurTime = Stopwatch.GetTimestamp();
-                        pauseTimeDuration += (vCurTime - prevPresenTime);
+                        pauseTimeDuration += (vCurTime - prevPresentTime);
                         pauseFlag = false;
                         return;
                     }
@@ -780,7 +780,7 @@ namespace TorlaTro
                             d3dDevice.ImmediateContext.CopyResource(screenTexture2D, this.tx);
                             d3dDevice.ImmediateContext.CopyResource(screenTexture2D, this.prevFrame);
                             duplicatedOutput.ReleaseFrame();
-                            enCodeTx = true;
+                            encodeTx = true;
                         }
                     }
                     else
@@ -788,15 +788,15 @@ namespace TorlaTro
                         long currTimestamp = Stopwatch.GetTimestamp();
                         // Converts ticks to 100 ns units; 70000 is 7 ms since the last written
                         // frame.
-                        long currFrame = (10000000 * currTimestamp) / Stopwatch.Frequency;
-                        long prvsFrame = (10000000 * prevPresenTime) / Stopwatch.Frequency;
+                        long currFrameTime = (10000000 * currTimestamp) / Stopwatch.Frequency;
+                        long prevFrameTime = (10000000 * prevPresentTime) / Stopwatch.Frequency;
                                                          
                         // No new image: repeat the last one only after 7 ms, which caps repeated
                         // frames without drawing again.
-                        if (((currFrame) - (prvsFrame)) > 70000)
+                        if ((currFrameTime - prevFrameTime) > 70000)
                         {                           
                             d3dDevice.ImmediateContext.CopyResource(prevFrame, this.tx);
-                            enCodeTx = true;                            
+                            encodeTx = true;                            
                         }
                         else
                         {
@@ -807,7 +807,7 @@ namespace TorlaTro
                         screenResource.Dispose();
                     }
 
-                    if (enCodeTx)
+                    if (encodeTx)
                     {
                         // The swap chain back buffer still holds what the previous DrawCursor
                         // drew; it is copied into txR before the new frame is drawn.
@@ -820,7 +820,7 @@ namespace TorlaTro
                         vCurTime = Stopwatch.GetTimestamp();
                        
                         videoEncoder.WriteVideoSample(txR, vCurTime - pauseTimeDuration);
-                        prevPresenTime = vCurTime;
+                        prevPresentTime = vCurTime;
                     }                   
                 }
                 else
@@ -842,7 +842,7 @@ namespace TorlaTro
                     }
                     vCurTime = Stopwatch.GetTimestamp();
                     videoEncoder.WriteVideoSample(txR, vCurTime - pauseTimeDuration);
-                    prevPresenTime = vCurTime;
+                    prevPresentTime = vCurTime;
                 }
                 else {                    
                     // Any other DXGI error, such as access lost on a mode change or desktop
@@ -865,13 +865,13 @@ namespace TorlaTro
                 if (grabSS)
                 {
                     grabSS = false;
-                    SharpDX.Size2 oSize1 = new SharpDX.Size2(previewSize.Height * _screenSize.Value.Width / _screenSize.Value.Height, previewSize.Height);
-                    int renderX1 = (previewSize.Width - oSize1.Width) / 2;
-                    int renderY1 = (previewSize.Height - oSize1.Height) / 2;
+                    SharpDX.Size2 previewRenderSize = new SharpDX.Size2(previewSize.Height * _screenSize.Value.Width / _screenSize.Value.Height, previewSize.Height);
+                    int previewX = (previewSize.Width - previewRenderSize.Width) / 2;
+                    int previewY = (previewSize.Height - previewRenderSize.Height) / 2;
 
                     _backBufferDc.BeginDraw();
-                    _backBufferDc.DrawBitmap(bitmap, new RawRectangleF(renderX1, renderY1, renderX1 + oSize1.Width,
-                        renderY1 + oSize1.Height), 1.0f, BitmapInterpolationMode.NearestNeighbor);
+                    _backBufferDc.DrawBitmap(bitmap, new RawRectangleF(previewX, previewY, previewX + previewRenderSize.Width,
+                        previewY + previewRenderSize.Height), 1.0f, BitmapInterpolationMode.NearestNeighbor);
                     _backBufferDc.EndDraw();
                     _swapChain.Present(1, PresentFlags.None);
                 }
