@@ -320,7 +320,6 @@ namespace TorlaTro
         /// </summary>
         private SwapChain1 CreateSwapChain()
         {
-            using (var dxgiFactory = new SharpDX.Direct2D1.Factory1())
             using (var dxFactory = new SharpDX.DXGI.Factory2())
             using (var dxgiDevice = d3dDevice.QueryInterface<SharpDX.DXGI.Device1>())
             {
@@ -338,8 +337,7 @@ namespace TorlaTro
                 // At most one frame queued, so the back buffer read back for encoding is the
                 // latest one drawn.
                 dxgiDevice.MaximumFrameLatency = 1;
-                var result = new SwapChain1(dxFactory, dxgiDevice, Hwnd, ref swapChainDescription1);                
-                return result;
+                return new SwapChain1(dxFactory, dxgiDevice, Hwnd, ref swapChainDescription1);
             }
         }
 
@@ -559,7 +557,7 @@ namespace TorlaTro
                         // Scales the byte count by the byte-rate ratio, e.g. 3528 bytes of 48 kHz
                         // float stereo (384000 B/s) becomes 1620 bytes of 44.1 kHz 16-bit (176400
                         // B/s).
-                        soundBytesCount = (int)((float)e.BytesRecorded * ((float)ieeeToPCM.WaveFormat.AverageBytesPerSecond / (float)sCapture.WaveFormat.AverageBytesPerSecond));
+                        soundBytesCount = (int)(e.BytesRecorded * ((float)ieeeToPCM.WaveFormat.AverageBytesPerSecond / sCapture.WaveFormat.AverageBytesPerSecond));
                         // Whole frames only, so the byte pairs below stay inside the array and
                         // the channels stay in step.
                         soundBytesCount -= soundBytesCount % ieeeToPCM.WaveFormat.BlockAlign;
@@ -959,14 +957,14 @@ namespace TorlaTro
                 oldPointerBitmap.Dispose();
             }
 
-            var ptrShapeBuffer = Marshal.AllocHGlobal((int)frameInfo.PointerShapeBufferSize);
+            var ptrShapeBuffer = Marshal.AllocHGlobal(frameInfo.PointerShapeBufferSize);
             OutputDuplicatePointerShapeInformation sInfo;
             try
             {
                 int shapeBufferSize;
                 // On failure the unmanaged buffer is freed here because the try/finally below has
                 // not been entered yet.
-                duplicatedOutput.GetFramePointerShape((int)frameInfo.PointerShapeBufferSize, ptrShapeBuffer, out shapeBufferSize, out sInfo);
+                duplicatedOutput.GetFramePointerShape(frameInfo.PointerShapeBufferSize, ptrShapeBuffer, out shapeBufferSize, out sInfo);
             }
             catch
             {
@@ -992,7 +990,7 @@ namespace TorlaTro
                 }
                 else
                 {
-                    realSize = (int)frameInfo.PointerShapeBufferSize;
+                    realSize = frameInfo.PointerShapeBufferSize;
                     size = new Size2(sInfo.Width, sInfo.Height);
                     stride = sInfo.Pitch;
                 }                
@@ -1075,7 +1073,7 @@ namespace TorlaTro
             if (proportional)
             {
                 var left = (_pointerPosition.X - _pointerHotspot.X) * renderSize.Width / _screenSize.Value.Width + renderX;
-                var top = (_pointerPosition.Y - _pointerHotspot.Y) * renderSize.Height / _screenSize.Value.Height + renderY; ;
+                var top = (_pointerPosition.Y - _pointerHotspot.Y) * renderSize.Height / _screenSize.Value.Height + renderY;
                 ptrRect = new RawRectangleF(left, top,
                     left + ptrBitmap.Size.Width * renderSize.Width / _screenSize.Value.Width,
                     top + ptrBitmap.Size.Height * renderSize.Height / _screenSize.Value.Height);
