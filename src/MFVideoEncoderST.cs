@@ -57,7 +57,7 @@ namespace TorlaTro
             vidHeight = height;
             // Frame rates such as 29.97 are kept as a thousandths fraction.
             long rateNumerator = (long)Math.Round(maxFrameRate * 1000);
-            frameDuration = 10000000L * 1000 / rateNumerator;
+            frameDuration = TimeSpan.TicksPerSecond * 1000 / rateNumerator;
             int rate;
             audioSampleRate = int.TryParse(Properties.Settings.Default.AudioQuality.Split(':')[0], out rate) ? rate : 44100;
 
@@ -137,7 +137,7 @@ namespace TorlaTro
         /// </summary>
         private long ToSampleTime(long stopwatchTicks)
         {
-            return (long)((stopwatchTicks - startTicks) * 10000000.0 / Stopwatch.Frequency);
+            return (long)((stopwatchTicks - startTicks) * (double)TimeSpan.TicksPerSecond / Stopwatch.Frequency);
         }
 
         public void WriteVideoSample(Texture2D frame, long stopwatchTicks)
@@ -182,7 +182,7 @@ namespace TorlaTro
                     Marshal.Copy(data, 0, target, byteCount / 2);
                     buffer.Unlock();
                     buffer.CurrentLength = byteCount;
-                    long duration = (long)byteCount * 10000000 / (audioSampleRate * audioBlockAlign);
+                    long duration = byteCount * TimeSpan.TicksPerSecond / (audioSampleRate * audioBlockAlign);
                     WriteSample(audioStreamIndex, buffer, ToSampleTime(stopwatchTicks), duration);
                 }
             }

@@ -786,8 +786,8 @@ namespace TorlaTro
                         long currTimestamp = Stopwatch.GetTimestamp();
                         // Converts ticks to 100 ns units; 70000 is 7 ms since the last written
                         // frame.
-                        long currFrameTime = (10000000 * currTimestamp) / Stopwatch.Frequency;
-                        long prevFrameTime = (10000000 * prevPresentTime) / Stopwatch.Frequency;
+                        long currFrameTime = (TimeSpan.TicksPerSecond * currTimestamp) / Stopwatch.Frequency;
+                        long prevFrameTime = (TimeSpan.TicksPerSecond * prevPresentTime) / Stopwatch.Frequency;
                                                          
                         // No new image: repeat the last one only after 7 ms, which caps repeated
                         // frames without drawing again.

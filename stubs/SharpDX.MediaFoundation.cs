@@ -226,7 +226,7 @@ namespace SharpDX.MediaFoundation
         {
             MediaType output = outputTypes[streamIndex];
             long rate = output.Get(MediaTypeAttributeKeys.FrameRate);
-            long slot = (long)Math.Round(sample.SampleTime / 10000000.0 * (rate >> 32) / (rate & 0xFFFFFFFF));
+            long slot = (long)Math.Round(sample.SampleTime / (double)TimeSpan.TicksPerSecond * (rate >> 32) / (rate & 0xFFFFFFFF));
             if (slot < framesWritten)
             {
                 return;
@@ -265,7 +265,7 @@ namespace SharpDX.MediaFoundation
                 audioFile = new FileStream(audioTemp, FileMode.Create);
                 // As the AAC encoder does, the first sample's time places the track and later
                 // samples follow on by their length, so gaps between sample times add no silence.
-                long start = sample.SampleTime * audioRate / 10000000 * audioBlockAlign;
+                long start = sample.SampleTime * audioRate / TimeSpan.TicksPerSecond * audioBlockAlign;
                 audioFile.SetLength(Math.Max(start, 0));
                 audioFile.Position = audioFile.Length;
             }
