@@ -15,16 +15,16 @@ using Xunit;
 namespace TorlaTro.Tests
 {
     /// <summary>
-    /// Each job as a user does it: the main window's buttons drive the real WindowDuplicator over
+    /// Recording as a user does it: the main window's buttons drive the real WindowDuplicator over
     /// the stand-ins, and the .mp4 it leaves is read back with ffprobe and ffmpeg.
     /// </summary>
-    public class JobTests : IDisposable
+    public class RecordingTests : IDisposable
     {
         private const int micTone = 440, loopbackTone = 1000;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "torlatro-" + Guid.NewGuid().ToString("N"));
         private MainForm form;
 
-        public JobTests()
+        public RecordingTests()
         {
             Directory.CreateDirectory(folder);
             Settings.Default.Reset();
